@@ -71,7 +71,8 @@ namespace wLibrary {
 			Running=4,
 			ContinuePending=5,
 			PausePending=6,
-			Paused=7
+			Paused=7,
+			NotInstalled=8 // The service does not exist (OpenServiceW fails with 1060).
 		}
 		/// <summary>
 		/// Field order and size must match the native SERVICE_STATUS layout. It is a class so it is
@@ -130,8 +131,8 @@ namespace wLibrary {
 		[DllImport("advapi32.dll",CharSet=CharSet.Unicode,SetLastError=true)]
 		public static extern bool DeleteService(IntPtr hService);
 		/// <summary>
-		/// Returns Unknown if the manager or service cannot be opened or queried, including when
-		/// the service is not installed.
+		/// Returns NotInstalled when the service does not exist, and Unknown if the manager or
+		/// service cannot otherwise be opened or queried.
 		/// </summary>
 		public static ServiceState getState(string serviceName) {
 			var state=ServiceState.Unknown;
@@ -148,6 +149,8 @@ namespace wLibrary {
 					state=status.dwCurrentState;
 				}
 				CloseServiceHandle(service);
+			} else if(Marshal.GetLastWin32Error()==1060) {
+				state=ServiceState.NotInstalled;
 			}
 			CloseServiceHandle(serviceManager);
 			return state;
