@@ -20,7 +20,7 @@ static class ApplicationHostManaged
     {
         try
         {
-            Module1.SetThreadDpiAwarenessContext(-4L /* PER_MONITOR_AWARE_V2 */);
+            Module1.SetThreadDpiAwarenessContext((DPI_AWARENESS_CONTEXT__*)(-4L) /* PER_MONITOR_AWARE_V2 */);
             application = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
             initializedEvent.Set();
             application.Run();
