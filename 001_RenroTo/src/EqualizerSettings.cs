@@ -5,6 +5,11 @@ using Microsoft.Win32;
 
 namespace RenroTo;
 
+/// <summary>
+/// One peaking band: its centre frequency in Hz, its gain in dB and its Q.
+/// </summary>
+internal sealed record EqualizerBand(double Frequency, double GainDb, double Q);
+
 internal sealed record EqualizerSettings(
     bool Enabled,
     double GainDb,

@@ -73,7 +73,7 @@ public sealed class Global : ISyravanPlugin
         // The host is read at call time, so peer requests after Deinitialize fail with
         // ObjectDisposedException.
         imagePeers = new(data => (this.host ?? throw new ObjectDisposedException(nameof(Global))).Deliver(13, data));
-        imageCache = new(Path.Combine(directory, "data"), Log, peerDownloader: imagePeers.FindAsync);
+        imageCache = new(Path.Combine(directory, "data"), Log, findPeers: imagePeers.FindAsync);
         void ApplyEqualizer(EqualizerSettings value) => ApplyEqualizerSettings(value);
 
         Application.Current.Dispatcher.Invoke(() =>

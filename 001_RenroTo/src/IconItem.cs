@@ -11,6 +11,18 @@ public sealed class IconItem : INotifyPropertyChanged
     private bool needsImageRetry;
     private bool loadingImage;
 
+    public IconItem(ushort id, string name, string? launchPath, ImageSource? image, IReadOnlySet<ushort> categoryIds, string? path, bool needsImageRetry)
+    {
+        this.Id = id;
+        this.Name = name;
+        this.Initial = name.Length == 0 ? string.Empty : System.Globalization.StringInfo.GetNextTextElement(name);
+        this.LaunchPath = launchPath;
+        this.Image = image;
+        this.CategoryIds = categoryIds;
+        this.Path = path;
+        this.needsImageRetry = needsImageRetry;
+    }
+
     public IReadOnlySet<ushort> CategoryIds
     {
         get;

@@ -67,6 +67,9 @@ internal sealed partial class LauncherApoSetup : IDisposable
         return target;
     }
 
+    /// Copies the APO DLL over the system folder's copy.
+    private static void CopyDll(string source, string target) => File.Copy(source, target, overwrite: true);
+
     /// Persisted flag marking that registry or DLL changes still need an audio restart.
     internal bool RestartPending
     {

@@ -22,6 +22,13 @@ internal sealed class LauncherHomePresentation {
 	private bool bannerDownloadPending;
 	private (int X, int Y)? lastBannerMousePosition;
 
+	/// <param name="nextBanner">Gives a ticket in [0, total) for a total weight.</param>
+	/// <param name="tickCount">The time in milliseconds.</param>
+	public LauncherHomePresentation(Func<int, int> nextBanner, Func<long> tickCount) {
+		this.nextBanner = nextBanner;
+		this.tickCount = tickCount;
+	}
+
 	/// <summary>
 	/// The configuration currently presented.
 	/// </summary>
