@@ -91,6 +91,13 @@ public class LauncherConfigurationTests
     }
 
     [Fact]
+    public void ExampleHostConfigurationIsAccepted()
+    {
+        var configuration = LauncherConfiguration.Parse(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "9.json")));
+        Assert.Equal(8, configuration.Languages["kor"].Popular.Length);
+    }
+
+    [Fact]
     public void LanguagesAreNormalizedToASupportedCode()
     {
         Assert.Equal("eng", Syravan.LauncherLanguages.Normalize(" ENG "));
