@@ -23,4 +23,17 @@ internal static class LauncherLanguages
         var trimmed = value?.Trim();
         return Codes.FirstOrDefault(code => string.Equals(code, trimmed, StringComparison.OrdinalIgnoreCase)) ?? DefaultKey;
     }
+
+    /// <summary>
+    /// The text for the language; any code other than the five listed gives the Korean one.
+    /// </summary>
+    public static string Pick(string language, string kor, string eng, string vie, string chs, string cht, string rus) => language switch
+    {
+        "eng" => eng,
+        "vie" => vie,
+        "chs" => chs,
+        "cht" => cht,
+        "rus" => rus,
+        _ => kor
+    };
 }

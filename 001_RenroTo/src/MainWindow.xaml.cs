@@ -150,18 +150,8 @@ public partial class MainWindow : Window
         iconWindow = null;
     }
 
-    /// <summary>
-    /// Any language code other than the five listed gives Korean, as in VolumeMixerPopup.
-    /// </summary>
-    private string Text(string kor, string eng, string vie, string chs, string cht, string rus) => home.Language switch
-    {
-        "eng" => eng,
-        "vie" => vie,
-        "chs" => chs,
-        "cht" => cht,
-        "rus" => rus,
-        _ => kor
-    };
+    private string Text(string kor, string eng, string vie, string chs, string cht, string rus) =>
+        Syravan.LauncherLanguages.Pick(home.Language, kor, eng, vie, chs, cht, rus);
 
     private void ApplyLanguage()
     {

@@ -45,15 +45,8 @@ public partial class VolumeMixerPopup : Popup
     /// <summary>
     /// Any language code other than the five listed falls back to Korean.
     /// </summary>
-    private string Text(string kor, string eng, string vie, string chs, string cht, string rus) => language switch
-    {
-        "eng" => eng,
-        "vie" => vie,
-        "chs" => chs,
-        "cht" => cht,
-        "rus" => rus,
-        _ => kor
-    };
+    private string Text(string kor, string eng, string vie, string chs, string cht, string rus) =>
+        Syravan.LauncherLanguages.Pick(language, kor, eng, vie, chs, cht, rus);
 
     private string MuteText(bool muted) => !muted
         ? Text("음소거", "Mute", "Tắt tiếng", "静音", "靜音", "Выключить звук")
