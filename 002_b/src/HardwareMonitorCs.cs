@@ -127,6 +127,10 @@ public class HardwareMonitorCs
     /// </summary>
     public List<Hardware> GetHardwareList([MarshalAs(UnmanagedType.U1)] bool refresh)
     {
+        if (this.computer is null)
+        {
+            return null;
+        }
         if (this.isHardwareChanged)
         {
             this.computer.Reset();

@@ -79,11 +79,17 @@ sealed partial class PluginRecord
         GC.KeepAlive(this);
         return result;
     }
+    /// <summary>
+    /// Leaves an unload that began during loading in force.
+    /// </summary>
     public void markLoaded()
     {
         lock (this.syncRoot)
         {
-            this.state = PluginState.Loaded;
+            if (this.state == PluginState.Loading)
+            {
+                this.state = PluginState.Loaded;
+            }
         }
         GC.KeepAlive(this);
     }

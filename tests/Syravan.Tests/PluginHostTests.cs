@@ -44,6 +44,16 @@ public unsafe class PluginHostTests
     }
 
     [Fact]
+    public void UnloadBegunWhileLoadingStaysInForceWhenLoadingEnds()
+    {
+        var record = new PluginRecord(Callback);
+        Assert.True(record.beginUnload());
+        record.markLoaded();
+        Assert.False(record.beginCall(false));
+        Assert.False(record.beginUnload());
+    }
+
+    [Fact]
     public void LoadAndDeliverAnswerErrorCodes()
     {
         Assert.Equal(2u, PluginManager.load("missing", Path.Combine(AppContext.BaseDirectory, "Missing.dll"), Callback));
