@@ -119,17 +119,16 @@ public partial class MainWindow : Window
             case wService.ServiceState.NotInstalled:
                 keyButton.IsEnabled = true;
 
-                // Installation requires a server id; without one, only the key button stays
-                // usable.
+                // Installation requires a server id; removal only an installed, stopped service.
                 if (string.IsNullOrEmpty(App.setting._serverId))
                 {
                     serviceInstallButton.IsEnabled = false;
-                    serviceUninstallButton.IsEnabled = false;
+                    serviceUninstallButton.IsEnabled = serviceState == wService.ServiceState.Stopped;
                 }
                 else
                 {
                     serviceInstallButton.IsEnabled = true;
-                    serviceUninstallButton.IsEnabled = false;
+                    serviceUninstallButton.IsEnabled = serviceState == wService.ServiceState.Stopped;
                 }
                 break;
 

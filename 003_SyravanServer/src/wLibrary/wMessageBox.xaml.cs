@@ -19,7 +19,7 @@ namespace wLibrary {
 			public string resultText;
 
 			public override bool Equals(object obj) {
-				return false;
+				return obj is Result other&&result==other.result&&resultText==other.resultText;
 			}
 
 			public override int GetHashCode() {
@@ -81,6 +81,8 @@ namespace wLibrary {
 						inputText=inputText,
 						message=message,
 						Owner=_owner,
+						// Read when the dialog is first shown, so it is set before ShowDialog.
+						WindowStartupLocation=_owner!=null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
 						title=title,
 						useInputTextBox=useInputTextBox
 					};
@@ -101,8 +103,6 @@ namespace wLibrary {
 		}
 
 		private void Window_Loaded(object sender,RoutedEventArgs e) {
-			// Set here because Owner is assigned in the object initializer after the constructor.
-			WindowStartupLocation=Owner!=null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen;
 			if(title!=null) {
 				Title=title;
 			}
