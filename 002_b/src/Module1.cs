@@ -13,7 +13,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using b;
+using CrtImplementationDetails;
 using std;
 
 internal partial class Module1
@@ -277,7 +277,7 @@ internal partial class Module1
 
         // Plug-ins need the WPF application, so the plug-in entries answer only from here until
         // stopApplicationHost.
-        dc = true;
+        applicationHostStarted = true;
         return 0u;
     }
 
@@ -290,7 +290,7 @@ internal partial class Module1
             return 21u;
         }
 
-        dc = false;
+        applicationHostStarted = false;
         // If application is still null, nothing is posted and the Join relies on the host thread
         // finishing alone.
         if (ApplicationHostManaged.application != null)
@@ -334,45 +334,44 @@ internal partial class Module1
 
     internal unsafe static char* allocateChars(NativeAllocator* t, ulong _Count)
     {
-        // Counts above long.MaxValue would overflow when doubled, so they go to gp before any
-        // multiply.
+        // Counts above long.MaxValue would overflow when doubled, so they go to
+        // throwBadArrayNewLength before any multiply.
         if (_Count > long.MaxValue)
         {
-            gp();
+            throwBadArrayNewLength();
         }
 
-        // Example: 2048 chars give 4096 bytes, which takes the gi path; 2047 chars give 4094 bytes
-        // and use new.
-        ulong num = _Count * 2;
-        void* obj;
+        // Example: 2048 chars give 4096 bytes, which takes the allocateLarge path; 2047 chars give
+        // 4094 bytes and use new.
+        ulong byteCount = _Count * 2;
+        void* block;
         // A zero count yields null rather than a zero-size block, so callers must accept null for
         // an empty request.
-        if (num == 0)
+        if (byteCount == 0)
         {
-            obj = null;
+            block = null;
         }
-        else if (num >= 4096)
+        else if (byteCount >= 4096)
         {
-            obj = gi(num);
+            block = allocateLarge(byteCount);
         }
         else
         {
-            obj = @new(num);
+            block = @new(byteCount);
         }
 
-        return (char*)obj;
+        return (char*)block;
     }
 
     internal unsafe static char* allocateForCapacity(NativeAllocator* _Al, ulong* _Capacity)
     {
-        *(long*)_Capacity = *(long*)_Capacity + 1;
-        ulong count = (ulong)(*(long*)_Capacity);
-        char* result = allocateChars(_Al, count);
-        *(long*)_Capacity = *(long*)_Capacity + -1;
+        *_Capacity += 1;
+        char* result = allocateChars(_Al, *_Capacity);
+        *_Capacity -= 1;
         return result;
     }
 
-    internal unsafe static void destroyBaseType(std.an.NativeBaseType* t)
+    internal unsafe static void destroyBaseType(std.NativeBaseType* t)
     {
     }
 
@@ -382,7 +381,7 @@ internal partial class Module1
 
     internal unsafe static uint pluginLoad(char* pluginName, char* dllPath, nint onDelivered)
     {
-        if (!dc)
+        if (!applicationHostStarted)
         {
             return 21u;
         }
@@ -404,9 +403,9 @@ internal partial class Module1
 
     internal unsafe static uint pluginDeliver(char* pluginName, uint messageId, byte* data, uint dataSize)
     {
-        // When dc is false, delivery and unload return a nonzero status before touching the plugin
-        // manager.
-        if (!dc)
+        // When applicationHostStarted is false, delivery and unload return a nonzero status before
+        // touching the plugin manager.
+        if (!applicationHostStarted)
         {
             return 21u;
         }
@@ -426,14 +425,12 @@ internal partial class Module1
             byte[] array = new byte[dataSize];
             if (dataSize > 0)
             {
-                IntPtr sourceIntPtr = new IntPtr(data);
                 // Marshal.Copy takes an int length, which is why sizes above int.MaxValue are
                 // refused above.
-                Marshal.Copy(sourceIntPtr, array, 0, (int)dataSize);
+                Marshal.Copy(new IntPtr(data), array, 0, (int)dataSize);
             }
 
-            uint result = PluginManager.deliver(new string(pluginName), messageId, array);
-            return result;
+            return PluginManager.deliver(new string(pluginName), messageId, array);
         }
         catch (Exception)
         {
@@ -443,7 +440,7 @@ internal partial class Module1
 
     internal unsafe static uint pluginUnload(char* pluginName)
     {
-        if (!dc)
+        if (!applicationHostStarted)
         {
             return 21u;
         }
@@ -464,7 +461,7 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// This entry has no dc check, unlike pluginDeliver and pluginUnload.
+    /// This entry has no applicationHostStarted check, unlike pluginDeliver and pluginUnload.
     /// </summary>
     internal static uint pluginUnloadAll()
     {
@@ -501,11 +498,9 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool __scrt_is_safe_for_managed_code()
     {
-        uint num = __scrt_native_dllmain_reason;
-        uint num2 = num;
         // Reasons 0 and 1 report managed code as not safe to run; every other reason reports it as
         // safe.
-        switch (num2)
+        switch (__scrt_native_dllmain_reason)
         {
             case 0u:
             case 1u:
@@ -527,25 +522,15 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool needsInitialization()
     {
-        byte b;
         // Initialization is needed when hk holds and dr is still false, or when hl holds, dx is
         // false and native startup has not begun.
-        if ((hk() && !dr) || (hl() && !dx && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized))
-        {
-            b = 1;
-        }
-        else
-        {
-            b = 0;
-        }
-
-        return (byte)b != 0;
+        return (hk() && !dr) || (hl() && !dx && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool needsUninitialization()
     {
-        return dp;
+        return uninitializationNeeded;
     }
 
     internal static void resetUnloadRegistered()
@@ -634,10 +619,11 @@ internal partial class Module1
         if (unloadRegistered != 0 && Interlocked.Exchange(ref unloadGuard, 1) == 0)
         {
             // The decrement comes before the exit callbacks, but ig runs only for the caller that
-            // brought ds to zero, so shared teardown happens once across loads.
-            bool num = Interlocked.Decrement(ref ds) == 0;
+            // brought initializedDomainCount to zero, so shared teardown happens once across
+            // loads.
+            bool lastDomain = Interlocked.Decrement(ref initializedDomainCount) == 0;
             runAppExitCallback();
-            if (num)
+            if (lastDomain)
             {
                 ig();
             }
@@ -649,13 +635,13 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static void cleanupAfterFailure(LanguageSupport* t, Exception innerException)
     {
-        // Undoes the ds increment made in initializeLanguageSupport, so a failed load doesn't
-        // leave the count raised.
+        // Undoes the initializedDomainCount increment made in initializeLanguageSupport, so a failed
+        // load doesn't leave the count raised.
         try
         {
-            bool flag = Interlocked.Decrement(ref ds) == 0;
+            bool lastDomain = Interlocked.Decrement(ref initializedDomainCount) == 0;
             runAppExitCallback();
-            if (flag)
+            if (lastDomain)
             {
                 ig();
             }
@@ -688,9 +674,9 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static void initializeLanguageSupport(LanguageSupport* t)
     {
-        bool flag = false;
+        bool counted = false;
         // The increment sits in a finally of a constrained region so it can't be cut off halfway;
-        // flag then tells the handlers whether ds must be lowered again.
+        // counted then tells the handlers whether initializedDomainCount must be lowered again.
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
@@ -703,8 +689,8 @@ internal partial class Module1
             }
             finally
             {
-                Interlocked.Increment(ref ds);
-                flag = true;
+                Interlocked.Increment(ref initializedDomainCount);
+                counted = true;
             }
 
             // If ic throws, the handlers below undo the increment, then rethrow with the message
@@ -713,7 +699,7 @@ internal partial class Module1
         }
         catch (Exception ex) when (ex is not RuntimeWrappedException)
         {
-            if (flag)
+            if (counted)
             {
                 cleanupAfterFailure(t, ex);
             }
@@ -724,7 +710,7 @@ internal partial class Module1
         }
         catch (RuntimeWrappedException)
         {
-            if (flag)
+            if (counted)
             {
                 cleanupAfterFailure(t, null);
             }
@@ -738,19 +724,17 @@ internal partial class Module1
     {
         // The first 8 bytes of the block hold a GCHandle as a raw integer; the handle must have
         // been made by allocateHandle and not yet freed.
-        IntPtr other = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)other;
-        return (string)gCHandle.Target;
+        GCHandle handle = (GCHandle)new IntPtr(*(long*)t);
+        return (string)handle.Target;
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
     internal unsafe static NativeBlock8* setString(NativeBlock8* t, string value)
     {
-        IntPtr other = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)other;
+        GCHandle handle = (GCHandle)new IntPtr(*(long*)t);
         // Only the target changes; the handle and the native block stay the same.
-        gCHandle.Target = value;
+        handle.Target = value;
         return t;
     }
 
@@ -758,11 +742,10 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static void freeHandle(NativeBlock8* t)
     {
-        IntPtr other = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)other;
+        GCHandle handle = (GCHandle)new IntPtr(*(long*)t);
         // The slot is zeroed after Free so the block no longer holds a handle that has been
         // released.
-        gCHandle.Free();
+        handle.Free();
         *(long*)t = 0L;
     }
 
@@ -794,9 +777,10 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static void storeValue(object value)
     {
-        // The pointer is cleared first so nothing reads an old value while iu stores the new one.
+        // The pointer is cleared first so nothing reads an old value while setStoredValue stores the
+        // new one.
         storedValuePointer = null;
-        iu(value);
+        setStoredValue(value);
     }
 
     [DebuggerStepThrough]
@@ -804,17 +788,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool hasStoredValue()
     {
-        byte b;
-        if (iv() == null)
-        {
-            b = 0;
-        }
-        else
-        {
-            b = 1;
-        }
-
-        return (byte)b != 0;
+        return getStoredValue() != null;
     }
 
     [SecurityCritical]
@@ -837,11 +811,11 @@ internal partial class Module1
     internal static void releaseReference()
     {
         initRefCount--;
-        // When the count reaches zero, iw runs; a release without a matching acquire drives the
-        // count below zero and never reaches it.
+        // When the count reaches zero, clearStoredValue runs; a release without a matching acquire
+        // drives the count below zero and never reaches it.
         if (initRefCount == 0)
         {
-            iw();
+            clearStoredValue();
         }
     }
 
@@ -865,18 +839,17 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static int _initatexit_m()
     {
-        bool flag = true;
         int result = 0;
         // Sets up the list only when a stored value exists after taking a reference; otherwise
         // returns 0.
-        if (acquireReference() == flag)
+        if (acquireReference())
         {
             // 256 bytes hold 32 entries of 8 bytes, which is the size recorded below. The start
             // pointer is kept encoded, and the end starts equal to it, so the list begins empty.
             IntPtr intPtr = Marshal.AllocHGlobal(256);
-            ej = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
-            en = ej;
-            em = 32uL;
+            __onexitbegin_m = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size_m = 32uL;
             result = 1;
         }
 
@@ -887,9 +860,8 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static int _initatexit_app_domain()
     {
-        bool flag = true;
         // Unlike _initatexit_m, this always returns 1, even when the list was not set up.
-        if (acquireReference() == flag)
+        if (acquireReference())
         {
             IntPtr intPtr = Marshal.AllocHGlobal(256);
             __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(intPtr.ToPointer());

@@ -35,7 +35,7 @@ internal class ThisModule { }
 internal enum Progress { NotStarted }
 internal enum __scrt_native_startup_state { uninitialized }
 
-namespace std.an
+namespace std
 {
     internal struct NativeBaseType { }
 }
@@ -43,7 +43,7 @@ namespace std.an
 internal partial class Module1
 {
     [FixedAddressValueType]
-    internal static bool dc;
+    internal static bool applicationHostStarted;
 
     [FixedAddressValueType]
     internal static bool dr;
@@ -55,19 +55,19 @@ internal partial class Module1
     internal static bool du;
 
     [FixedAddressValueType]
-    internal static bool dp;
+    internal static bool uninitializationNeeded;
 
     [FixedAddressValueType]
-    internal static int ds;
+    internal static int initializedDomainCount;
 
     [FixedAddressValueType]
-    internal unsafe static delegate*<void>* ej;
+    internal unsafe static delegate*<void>* __onexitbegin_m;
 
     [FixedAddressValueType]
-    internal unsafe static delegate*<void>* en;
+    internal unsafe static delegate*<void>* __onexitend_m;
 
     [FixedAddressValueType]
-    internal static ulong em;
+    internal static ulong __exit_list_size_m;
 
     [FixedAddressValueType]
     internal static uint __scrt_native_dllmain_reason;
@@ -97,23 +97,23 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void iu(object p0);
+    internal static extern void setStoredValue(object p0);
 
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern object iv();
+    internal static extern object getStoredValue();
 
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void iw();
+    internal static extern void clearStoredValue();
 
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void gp();
+    internal static extern void throwBadArrayNewLength();
 
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void* gi(ulong p0);
+    internal unsafe static extern void* allocateLarge(ulong p0);
 
     [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
