@@ -11,7 +11,7 @@ public class HardwareMonitorCs
 {
 
     /// <summary>
-    /// Stroes a SnapShot of a piece of hardware
+    /// Stores a SnapShot of a piece of hardware
     /// </summary>
     public class Hardware
     {
@@ -69,7 +69,7 @@ public class HardwareMonitorCs
             Hardware hardwareSnapShot = new Hardware();
             // Only GPUs carry a device id; every other entry gets an empty string rather than
             // null.
-            if (hardware as GenericGpu is GenericGpu genericGpu && genericGpu.DeviceId != null)
+            if (hardware is GenericGpu genericGpu && genericGpu.DeviceId != null)
             {
                 hardwareSnapShot.deviceId = genericGpu.DeviceId;
             }
@@ -89,7 +89,7 @@ public class HardwareMonitorCs
             hardwareSnapShot._hardware = hardware;
             // Sensors stay empty until GetHardwareList is called with refresh set.
             hardwareSnapShot.sensors = new Sensor[0];
-            hardwareSnapShot.type = ((HardwareType)hardware.HardwareType).ToString();
+            hardwareSnapShot.type = hardware.HardwareType.ToString();
             hardwares.Add(hardwareSnapShot);
         }
 
@@ -155,7 +155,7 @@ public class HardwareMonitorCs
                     ISensor sensor = hardwareSnapShot._hardware.Sensors[j];
                     Sensor sensorSnapShot = new Sensor();
                     sensorSnapShot.name = sensor.Name;
-                    sensorSnapShot.type = ((SensorType)sensor.SensorType).ToString();
+                    sensorSnapShot.type = sensor.SensorType.ToString();
                     // A sensor with no reading reports 0, so 0 cannot be told apart from a missing
                     // value.
                     sensorSnapShot.value = sensor.Value is not null ? (float)sensor.Value : 0;

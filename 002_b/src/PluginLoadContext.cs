@@ -23,10 +23,9 @@ sealed class PluginLoadContext : AssemblyLoadContext
 
     protected sealed override Assembly Load(AssemblyName assemblyName)
     {
-        String assemblyName2 = this.sharedAssemblyName;
         // Returning null for this host assembly makes it load from the default context, so the
         // plugin and host share one copy of the interface types and casts to ISyravanPlugin succeed.
-        if (string.Equals(assemblyName.Name, assemblyName2, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(assemblyName.Name, this.sharedAssemblyName, StringComparison.OrdinalIgnoreCase))
         {
             GC.KeepAlive(this);
             return null;

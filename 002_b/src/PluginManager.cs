@@ -47,7 +47,7 @@ static class PluginManager
     {
         if (!record.beginUnload())
         {
-            return 170 /* ERROR_BUSY */;;
+            return 170 /* ERROR_BUSY */;
         }
 
         if (removeRecord)

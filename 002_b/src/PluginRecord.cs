@@ -104,8 +104,7 @@ sealed partial class PluginRecord
     /// </summary>
     public void dispose()
     {
-        var idleEvent = this.idleEvent;
-        if (idleEvent != null) idleEvent.Dispose();
+        this.idleEvent?.Dispose();
         this.idleEvent = null;
     }
 }
