@@ -19,13 +19,13 @@ public partial class IconSearchPanel
 
     public void SetItems(IEnumerable<IconItem> items)
     {
-        var newItems = items as IReadOnlyList<IconItem> ?? Enumerable.ToArray<IconItem>(items);
+        var newItems = items as IReadOnlyList<IconItem> ?? items.ToArray();
         // Images that failed to load earlier get another attempt whenever the list is shown again.
         for (var n = 0; n < newItems.Count; ++n)
             _ = newItems[n].RetryImageAsync();
 
         // Skip no-op updates rebuilding the ListBox.
-        if (currentItems.SequenceEqual<IconItem>(newItems)) return;
+        if (currentItems.SequenceEqual(newItems)) return;
 
         currentItems = newItems;
         iconListBox.ItemsSource = newItems;

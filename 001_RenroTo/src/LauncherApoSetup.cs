@@ -202,12 +202,12 @@ internal sealed partial class LauncherApoSetup : IDisposable
                 write.DeleteValue(SingleMfxName, false);
                 EnsureProcessingModes(write, backup);
             }
-            catch (Exception original_)
+            catch (Exception writeError)
             {
                 // On a write failure the attach is rolled back through the backup. If the rollback
                 // fails too, both errors are reported and the backup is kept for a later retry.
                 try { Detach(guid); }
-                catch (Exception rollback) { throw new AggregateException("APO rollback is pending; the original backup was retained.", original_, rollback); }
+                catch (Exception rollback) { throw new AggregateException("APO rollback is pending; the original backup was retained.", writeError, rollback); }
                 throw;
             }
             return true;
@@ -330,7 +330,7 @@ internal sealed partial class LauncherApoSetup : IDisposable
     }
     private static readonly string[] ProcessingModes =
     [
-        "{C18E2F7E-933D-4965-B7D1-1EEF228D2AF3}", "{4780004E-7133-41D8-8C74-660DADD2C0EE}",
+        DefaultProcessingMode, "{4780004E-7133-41D8-8C74-660DADD2C0EE}",
         "{B26FEB0D-EC94-477C-9494-D1AB8E753F6E}", "{9E90EA20-B493-4FD1-A1A8-7E1361A956CF}",
     ];
 

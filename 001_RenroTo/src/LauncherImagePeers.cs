@@ -35,7 +35,7 @@ internal sealed class LauncherImagePeers : IDisposable
         var requested = images.ToArray();
         // Sizes must be 1 to 10485760 bytes and hashes exactly 40 lowercase hex digits; one bad
         // entry drops the whole lookup.
-        if (requested.Any(image => image.ImageSize is <= 0 or > 10485760 ||
+        if (requested.Any(image => image.ImageSize is <= 0 or > LauncherImageCache.MaxImageBytes ||
                                    image.ImageSha1?.Length is not 40 || image.ImageSha1.AsSpan().IndexOfAnyExcept("0123456789abcdef") >= 0))
             return ImmutableDictionary<string, ImmutableArray<IPAddress>>.Empty;
 

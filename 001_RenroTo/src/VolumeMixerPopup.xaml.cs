@@ -16,7 +16,7 @@ public partial class VolumeMixerPopup : Popup
     private AudioOutputDeviceManager.Mixer? mixer;
     private MixerSnapshot? snapshot;
     private int generation;
-    private string language = "kor";
+    private string language = Syravan.LauncherLanguages.DefaultKey;
 
     internal Action<string> Log { get; set; } = _ => { };
 
