@@ -125,7 +125,7 @@ namespace wLibrary {
 			string lpLoadOrderGroup,
 			IntPtr lpdwTagId,
 			string lpDependencies,
-			string lp,
+			string lpServiceStartName,
 			string lpPassword
 			);
 		[DllImport("advapi32.dll",CharSet=CharSet.Unicode,SetLastError=true)]
