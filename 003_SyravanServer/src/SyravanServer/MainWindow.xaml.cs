@@ -123,13 +123,12 @@ public partial class MainWindow : Window
                 if (string.IsNullOrEmpty(App.setting._serverId))
                 {
                     serviceInstallButton.IsEnabled = false;
-                    serviceUninstallButton.IsEnabled = serviceState == wService.ServiceState.Stopped;
                 }
                 else
                 {
                     serviceInstallButton.IsEnabled = true;
-                    serviceUninstallButton.IsEnabled = serviceState == wService.ServiceState.Stopped;
                 }
+                serviceUninstallButton.IsEnabled = serviceState == wService.ServiceState.Stopped;
                 break;
 
             case wService.ServiceState.Running:
